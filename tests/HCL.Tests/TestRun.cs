@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using Zalnovel.Model;
 using Zalnovel.Parsing;
@@ -32,9 +33,9 @@ namespace HCL.Tests
         {
             get
             {
-                string dir = AppContext.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "example"))) dir = Path.GetDirectoryName(dir);
-                return dir;
+                foreach (AssemblyMetadataAttribute a in typeof(TestRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
+                    if (a.Key == "RepositoryRoot") return a.Value;
+                return null;
             }
         }
 
