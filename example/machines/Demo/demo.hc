@@ -1,6 +1,10 @@
+namespace Demo
 function Add(a, b)
   return a + b
 end
 function Increment(a)
-  return a + 1
+  return Add(a, 1)
+end
+function Limit(a)
+  return Min(a, 100)
 end
