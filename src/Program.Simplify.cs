@@ -29,6 +29,7 @@ namespace Zalnovel.Tools.HCL
 		static int FMaxLocalVariableIndex;
 		static bool FNeedRegisterForActivator;
 		static readonly Regex FRegisterLength=new Regex(@"(\$%\d+)\.Length\b");
+		static readonly Regex FEventParam=new Regex(@"\?event\.(\w+)");
 
 		/// <summary>
 		/// The node and all its descendants, parents first.
@@ -238,11 +239,24 @@ namespace Zalnovel.Tools.HCL
 
 		/// <summary>
 		/// "?event.Param" is read from the variable that the handler's own Store copied Param
-		/// into (the Store runs first in the handler).
+		/// into (the Store runs first in the handler). A Param that no Store copies yet gets a
+		/// local of its own in that Store, so the handler reads its message once. Handlers with
+		/// a Receive, where ?event is the answer, keep "?event.Param".
 		/// </summary>
 		static void OptimizeEventUsage(MetaTextLine handlers)
 		{
-			foreach(MetaTextLine h in Handlers(handlers)) ReadStored(h, h, "?event.", h.Nodes);
+			foreach(MetaTextLine h in Handlers(handlers))
+			{
+				if (!h.CheckOnTree(n => n.Key=="Receive"))
+				{
+					foreach(Match m in FEventParam.Matches(string.Join("\n", Tree(h).Select(n => n.Value))))
+					{
+						MetaTextLine store=h.QueryOrCreateNode("Store");
+						if (store.QueryNode(m.Groups[1].Value)==null) store.AddChildren(m.Groups[1].Value, "?"+MakeLocalVariableName("event"+m.Groups[1].Value));
+					}
+				}
+				ReadStored(h, h, "?event.", h.Nodes);
+			}
 		}
 
 		/// <summary>

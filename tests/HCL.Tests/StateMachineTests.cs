@@ -49,7 +49,7 @@ namespace HCL.Tests
                 handlers++;
                 Assert.Equal(main.QueryNode(h.KeyValue).KeyValue, h.QueryNode("Type").KeyValue);
             }
-            Assert.Equal(4, handlers);
+            Assert.Equal(11, handlers);
             MetaTextLine module = run.ObjTree("module.utx").QueryNode("Demo");
             Assert.NotNull(module.QueryNode("CodeBase"));
             Assert.Equal("$%", module.QueryNode("Globals").QueryNode("$StateTimeOut").KeyValue);
