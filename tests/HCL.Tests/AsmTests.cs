@@ -29,6 +29,8 @@ namespace HCL.Tests
                 Assert.Single(Regex.Matches(hasm, "function " + h.Key + "\n"));
                 Assert.Equal(code.QueryNode(h.Key).KeyValue, h.KeyValue);
             }
+            // HlrCheck's verify reads ?event.Kind: it is stored first and its checks are generated
+            Assert.Matches(@"function HlrCheck\n(  [^\n]*\n|l\w+:\n)*  njump\tl01\n", hasm);
             Assert.NotNull(code.QueryNode("Demo.Add"));
             Assert.NotNull(code.QueryNode("Min"));
 
