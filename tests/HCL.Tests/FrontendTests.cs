@@ -20,12 +20,7 @@ namespace HCL.Tests
         [Fact]
         public void EachConstructOfTheExampleBecomesCoreForms()
         {
-            TestRun run = new TestRun();
-            // every handler, the generated ones too, gets a transition, so none is dropped as unused
-            string[] names = { "HlrInit", "HlrCount", "HlrCheck", "HlrStop", "HlrTry", "HlrFront", "OnLevel0", "Start", "HlrFrontAsync1", "HlrFrontAwait2" };
-            run.Write("Demo.utx", "Demo\n  Options\n  States\n    Idle\n      Transitions\n"
-                + string.Concat(names.Select(n => "        " + n + " : Idle\n          Handler : " + n + "\n")));
-            run.Compile();
+            TestRun run = new TestRun().Compile();
             Assert.Equal(0, run.ExitCode);
             MetaTextLine demo = run.ObjTree("handlers.utx").QueryNode("Demo");
 
