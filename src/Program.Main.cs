@@ -20,10 +20,9 @@ namespace Zalnovel.Tools.HCL
 			{
 				if (a=="--small") bSmall=true;
 				else if (a=="--asm") bAsm=true;
-				else if (!a.StartsWith("--")) paths.Add(a);
-				else paths.Clear();
+				else paths.Add(a);
 			}
-			if (paths.Count!=3 || args.Length>5 || !Directory.Exists(paths[0]))
+			if (paths.Count!=3 || !Directory.Exists(paths[0]))
 			{
 				Console.WriteLine("[HCL] Usage: hcl <machine folder> <output folder> <obj folder> [--small] [--asm]");
 				return 1;
