@@ -48,7 +48,7 @@ namespace Zalnovel.Model
         /// Index of the first ':' outside "&lt;...&gt;" and "...", or -1. The arrow "&lt;-" of an
         /// assignment opens no bracket.
         /// </summary>
-        public static int FindSeparator(string text)
+        private static int FindSeparator(string text)
         {
             int depth = 0;
             bool quoted = false;
