@@ -394,6 +394,7 @@ namespace Zalnovel.Tools.HCL
                             }
 
                             code += $"lSS{FSends:D2}:\n";
+                            FSends++;
                         }
 
                         break;
@@ -504,22 +505,22 @@ namespace Zalnovel.Tools.HCL
                     break;
             }
 
-            // For "X.Length" the source X is fetched and cached first, then the length is taken.
-            // The length result is indexed under the full key and a counter slot is consumed, but
-            // no peek stores it, so that slot holds no value.
-            if (param.EndsWith(".Length")) // we cannot reuse length, but we can reuse source
+            // For "X.Length" the source X is fetched and cached first, then the length is taken
+            // and stored with peek under the full key.
+            if (param.EndsWith(".Length"))
             {
                 // Removes the seven characters of ".Length".
                 param = param.Substring(0, param.Length - 7);
                 var code = GenerateGetArgument(message, param);
                 code += "  length\n";
+                code += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(cacheKey, FCounter);
                 FCounter++;
                 return code;
             }
 
-            // For "A.B" the first part is fetched through the cache, then field B is read from it.
-            // Like the length case, the cache entry is recorded without a peek.
+            // For "A.B" the first part is fetched through the cache, then field B is read from it
+            // and stored with peek, like the length case.
             int v = param.IndexOf(".", StringComparison.Ordinal);
             if (v > 0)
             {
@@ -531,6 +532,7 @@ namespace Zalnovel.Tools.HCL
                 if (v2 == "Kind") v2 = "-5";
                 code += $"  lds\t{HNext.MessageParamToAsm(v2)}\n";
                 code += "  get\n";
+                code += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(cacheKey, FCounter);
                 FCounter++;
                 return code;
@@ -680,8 +682,9 @@ namespace Zalnovel.Tools.HCL
                             body += GenerateGetArgument("$00", "SourceId");
                             body += Convert(section.KeyValue);
                             body += "  eq\t2\n";
-                            body += $"  njump\tl{FindNextSectionLabelOnSourceFilter(j, conds, section):D2}\n";
-                            maxSection = Math.Max(maxSection, j);
+                            var next = FindNextSectionLabelOnSourceFilter(j, conds, section);
+                            body += $"  njump\tl{next:D2}\n";
+                            maxSection = Math.Max(maxSection, next);
                             previousSourceId = section.KeyValue;
                             FStoredBeforeJump = 0;
                             FBorder = FIndexCopy.Count;
@@ -818,7 +821,7 @@ namespace Zalnovel.Tools.HCL
 
         /// <summary>
         /// For a source filter failure, returns the first later section with a different source ID,
-        /// or the last section index when all remaining ones share it.
+        /// or the section count (the trailing label) when all remaining ones share it.
         /// </summary>
         private static int FindNextSectionLabelOnSourceFilter(int counter, MetaTextLine verify,
             MetaTextLine section)
@@ -829,13 +832,13 @@ namespace Zalnovel.Tools.HCL
             {
                 if (section.KeyValue == "*")
                     return counter;
-                for (int i = counter + 1; i < verify.Nodes.Count; i++)
+                for (int i = counter; i < verify.Nodes.Count; i++)
                 {
                     if (verify.Nodes[i].KeyValue != section.KeyValue)
                         return i;
                 }
 
-                return verify.NodesCount - 1;
+                return verify.NodesCount;
             }
 
             return counter;
@@ -1724,18 +1727,20 @@ namespace Zalnovel.Tools.HCL
         }
 
         /// <summary>
-        /// Pops the value into a new local and compares it with each entry, jumping to the True
-        /// label on the first match. The label numbers are fixed beforehand: rightCase plus the
-        /// count of values equals the counter after the loop.
+        /// Pops the value into a new local, reserved before the entries are converted since an
+        /// entry may cache an argument in a local of its own, and compares it with each entry,
+        /// jumping to the True label on the first match. The label numbers are fixed beforehand:
+        /// rightCase plus the count of values equals the counter after the loop.
         /// </summary>
         private static string GenerateOneOfCheck(IList<string> values)
         {
-            var code = $"  pop\t${FCounter:D2}\n";
+            var local = FCounter++;
+            var code = $"  pop\t${local:D2}\n";
             var rightCase = FOneOfLabels;
             foreach (var value in values)
             {
                 code += $"lO{FOneOfLabels:D2}:\n";
-                code += $"  push\t${FCounter:D2}\n";
+                code += $"  push\t${local:D2}\n";
                 code += Convert(value);
                 code += "  eq\t2\n";
                 code += $"  cjump\tlO{rightCase + values.Count:D2}\n";
@@ -1750,7 +1755,6 @@ namespace Zalnovel.Tools.HCL
             code += "  lds\tTrue\n";
             code += $"lO{FOneOfLabels + 1:D2}:\n";
             FOneOfLabels += 2;
-            FCounter++;
             return code;
         }
 

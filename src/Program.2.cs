@@ -44,6 +44,15 @@ namespace Zalnovel.Tools.HCL
                 }
                 MetaTextLine store2 = Intersect(branches);
                 if (store2 == null) return;
+                MetaTextLine store1 = handler.QueryNode("Store");
+                foreach (MetaTextLine variable in store2.Nodes)
+                {
+                    MetaTextLine existing = store1?.QueryNode(variable.Name);
+                    // A variable already at handler level with a different value aborts the hoist
+                    // before anything is changed.
+                    if (existing != null && existing.KeyValue != variable.KeyValue) return;
+                }
+
                 // A common KeyValue of "1", which MarkActivators sets, is cleared on each branch
                 // because the hoisted Store now carries that flag.
                 if (store2.KeyValue == "1")
@@ -52,21 +61,14 @@ namespace Zalnovel.Tools.HCL
                         branches[i].KeyValue = "";
                 }
 
-                MetaTextLine store1 = handler.QueryOrCreateNode("Store");
+                store1 = handler.QueryOrCreateNode("Store");
                 // Only an empty KeyValue is filled in, so an existing handler-level Store keeps
                 // its own flag.
                 if (store1.KeyValue == "") store1.KeyValue = store2.KeyValue;
                 foreach (MetaTextLine variable in store2.Nodes)
                 {
-                    MetaTextLine existing = store1.QueryNode(variable.Name);
-                    // A variable already at handler level with a different value aborts the hoist.
-                    // By this point the branch KeyValues may already have been cleared.
-                    if (existing != null && existing.KeyValue != variable.KeyValue) return;
-                }
-
-                foreach (MetaTextLine variable in store2.Nodes)
-                {
-                    store1.AddChildren(variable.Clone());
+                    // A variable that the handler-level Store already holds is not added twice.
+                    if (store1.QueryNode(variable.Name) == null) store1.AddChildren(variable.Clone());
                     foreach (MetaTextLine @if in branches)
                         @if.RemoveNode(variable.Key);
                 }
@@ -208,9 +210,8 @@ namespace Zalnovel.Tools.HCL
                 MetaTextLine sibling = message.Nodes[0];
                 try
                 {
-                    // byte.Parse accepts only 0..255. Anything else lands in the catch, and any
-                    // bytes already added for this message stay in the buffer, so the segment can
-                    // come out partly written.
+                    // byte.Parse accepts only 0..255. Anything else lands in the catch, which ends
+                    // the program before a partly written segment is saved.
                     data.Add(byte.Parse(sibling.KeyValue));
                     data.AddRange(System.Text.Encoding.GetEncoding(1251).GetBytes(sibling.Key));
                     data.Add((byte)0);
@@ -224,7 +225,7 @@ namespace Zalnovel.Tools.HCL
                 }
                 catch (Exception)
                 {
-                    Console.WriteLine("[FATAL] Ошибка записи сообщения: " + message.Key + " - " + sibling.Key);
+                    Diagnostics.Terminator.Instance.Terminate("Ошибка записи сообщения: " + message.Key + " - " + sibling.Key);
                 }
             }
 
@@ -366,8 +367,8 @@ namespace Zalnovel.Tools.HCL
             }
 
             HashSet<string> pulses = new HashSet<string>();
-            // Pulse targets reached from current states are processed in the next pass. The loop
-            // stops when a pass finds no new pulse target.
+            // Pulse targets reached from current states are marked visited and processed in the
+            // next pass. The loop stops when a pass finds no new pulse target.
             do
             {
                 current.UnionWith(pulses);
@@ -388,7 +389,7 @@ namespace Zalnovel.Tools.HCL
                         else
                         {
                             if (transition.Key.StartsWith("Kernel.Pulse"))
-                                if (!current.Contains(transition.KeyValue))
+                                if (FVisited.Add(transition.KeyValue))
                                     pulses.Add(transition.KeyValue);
                         }
                     }

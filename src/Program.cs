@@ -76,7 +76,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] "+e);
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					System.Threading.Thread.Sleep(1000);
-					LongFile.Copy(file, obj+Path.DirectorySeparatorChar+Path.GetFileName(file));
+					LongFile.Copy(file, obj+Path.DirectorySeparatorChar+Path.GetFileName(file), true);
 				}
 			}
 
@@ -723,8 +723,7 @@ namespace Zalnovel.Tools.HCL
 		}
 
 		/// <summary>
-		/// On an IOException the copy is tried once more after one second, without overwrite, so a
-		/// file that already exists makes the second attempt throw.
+		/// On an IOException the copy is tried once more after one second, again with overwrite.
 		/// </summary>
 		static void CopyLibraryFiles(string root, string target)
 		{
@@ -739,7 +738,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] "+e);
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					System.Threading.Thread.Sleep(1000);
-					LongFile.Copy(file, target+Path.DirectorySeparatorChar+Path.GetFileName(file));
+					LongFile.Copy(file, target+Path.DirectorySeparatorChar+Path.GetFileName(file), true);
 				}
 			}
 
@@ -755,7 +754,7 @@ namespace Zalnovel.Tools.HCL
 					Console.WriteLine("[FATAL] "+e);
 					Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
 					System.Threading.Thread.Sleep(1000);
-					LongFile.Copy(file, target+Path.DirectorySeparatorChar+Path.GetFileName(file));
+					LongFile.Copy(file, target+Path.DirectorySeparatorChar+Path.GetFileName(file), true);
 				}
 			}
 		}

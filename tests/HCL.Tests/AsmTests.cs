@@ -91,6 +91,60 @@ namespace HCL.Tests
             Assert.Equal(run.ObjTree("code.def").QueryNode("HlrA").KeyValue, transitions.QueryNode("B").QueryNode("Handler").KeyValue);
         }
 
+        [Fact]
+        public void VerifyJumpsLabelsAndCachedArguments()
+        {
+            TestRun run = new TestRun();
+            run.Write("handlers.utx", "<root> : Kernel/Handlers/Demo\nDemo\n"
+                // an argument's length and field read twice: checked, then stored
+                + "  HlrA\n    Verify\n      00 : *\n        Request : 0\n          Data.Length : 3\n          Info.Size : 2\n"
+                + "        Store\n          Data.Length : ?n\n          Info.Size : ?m\n        Send : $Peer\n          Got\n            N : ?n\n            M : ?m\n"
+                // two sections of one source: a message of another source skips both
+                + "  HlrB\n    Verify\n      00 : 5\n        Send : $Peer\n          Five\n      01 : 5\n        Send : $Peer\n          FiveAgain\n"
+                // three sources: a message of source 6 reaches the second section
+                + "  HlrC\n    Verify\n      00 : 5\n        Send : $Peer\n          Five\n      01 : 6\n        Send : $Peer\n          Six\n      02 : 7\n        Send : $Peer\n          Seven\n"
+                // a conditional send, then an optional-target send
+                + "  HlrE\n    Verify\n      00 : *\n        Request : 0\n          Kind : 1\n        Send : $Peer, 0, $Flag\n          One\n"
+                + "      01 : *\n        Request : 0\n          Kind : 2\n        Send\n          To : $Peer\n            Two\n"
+                // a one-of list of the activator's arguments
+                + "  HlrF\n    Verify\n      00 : -\n        ?event.Kind : <L:?activator.A, ?activator.B>\n        Send : $Peer\n          Match\n");
+            string machine = "Demo\n  Options\n  States\n    Idle\n      Transitions\n";
+            foreach (string h in new[] { "A", "B", "C", "E", "F" })
+                machine += "        " + h + " : Idle\n          Handler : Hlr" + h + "\n";
+            run.Write("Demo.utx", machine);
+            run.Compile("--asm");
+            Assert.Equal(0, run.ExitCode);
+
+            Dictionary<string, string> functions = Regex.Split(run.ObjText("handlers.hasm"), "(?=function )").Where(f => f != "")
+                .ToDictionary(f => f.Substring(9, f.IndexOf('\n') - 9));
+            foreach (string f in functions.Values)
+            {
+                // a local is written before it is read, and no label stands twice
+                HashSet<string> written = new HashSet<string>();
+                foreach (Match m in Regex.Matches(f, @"  (peek|pop|push)\t(\$\d\d)\n"))
+                    if (m.Groups[1].Value == "push") Assert.Contains(m.Groups[2].Value, written);
+                    else written.Add(m.Groups[2].Value);
+                var labels = Regex.Matches(f, @"^(\w+):$", RegexOptions.Multiline).Select(m => m.Value).ToList();
+                Assert.Equal(labels.Distinct().Count(), labels.Count);
+            }
+            Assert.EndsWith("  njump\tl02\n  push\t#02\n  message\t1\n  send\n  end\nl01:\n  push\t#02\n  message\t2\n  send\n  end\nl02:\n  end\n", functions["HlrB"]);
+            Assert.Contains("  lds\t5\n  eq\t2\n  njump\tl01\n", functions["HlrC"]);
+        }
+
+        [Fact]
+        public void MessageNumberPastTheSegmentsByteIsFatal()
+        {
+            TestRun run = new TestRun();
+            string handlers = "<root> : Kernel/Handlers/Demo\nDemo\n  HlrA\n    Send : $Peer\n";
+            for (int i = 0; i <= 256; i++) handlers += "      M" + i + "\n";
+            run.Write("handlers.utx", handlers);
+            run.Write("Demo.utx", "Demo\n  Options\n  States\n    Idle\n      Transitions\n        A : Idle\n          Handler : HlrA\n");
+            run.Compile("--asm");
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("[FATAL]", run.Output);
+            Assert.False(File.Exists(Path.Combine(run.Obj, "messages.segment")));
+        }
+
         static Dictionary<string, string> Numbers(TestRun run)
         {
             return run.ObjTree("messages.hdef").Nodes.ToDictionary(m => m.Nodes[0].Key, m => m.Nodes[0].KeyValue);

@@ -66,6 +66,17 @@ namespace HCL.Tests
         }
 
         [Fact]
+        public void ChainThroughStatesThatPulseToEachOtherEnds()
+        {
+            TestRun run = new TestRun();
+            run.Write("handlers.utx", Handlers);
+            run.Write("Demo.utx", "Demo\n  Options\n  States\n    Idle\n      Transitions\n        Start : @Ping\n          Handler : HlrInit\n"
+                + "    @Ping\n      Transitions\n        Kernel.Pulse : @Pong\n    @Pong\n      Transitions\n        Kernel.Pulse : @Ping\n");
+            run.Compile();
+            Assert.Equal(0, run.ExitCode);
+        }
+
+        [Fact]
         public void OptimizedFormsAndChainRegisters()
         {
             MetaTextLine main = Custom().ObjTree("handlers.utx").QueryNode("Demo");

@@ -63,9 +63,12 @@ namespace HCL.Tests
             info.Environment["HCL_TOOLCHAIN"] = Path.Combine(RepositoryRoot, "stubs", "toolchain");
             using (Process p = Process.Start(info))
             {
-                string err = p.StandardError.ReadToEndAsync().Result;
-                Output = p.StandardOutput.ReadToEnd() + err;
+                var output = p.StandardOutput.ReadToEndAsync();
+                var err = p.StandardError.ReadToEndAsync();
+                // A run that hangs is ended, so that its test fails instead of waiting forever.
+                if (!p.WaitForExit(120000)) p.Kill(true);
                 p.WaitForExit();
+                Output = output.Result + err.Result;
                 ExitCode = p.ExitCode;
             }
             return this;
