@@ -203,7 +203,7 @@ namespace Zalnovel.Tools.HCL
 
             foreach (MetaTextLine message in code.Nodes)
             {
-                data.Add((byte)2);
+                data.Add(2);
                 // Only the first child of each message is written. A message with no children
                 // throws here, outside the try, so it stops the whole build rather than being
                 // logged.
@@ -214,12 +214,12 @@ namespace Zalnovel.Tools.HCL
                     // the program before a partly written segment is saved.
                     data.Add(byte.Parse(sibling.KeyValue));
                     data.AddRange(System.Text.Encoding.GetEncoding(1251).GetBytes(sibling.Key));
-                    data.Add((byte)0);
+                    data.Add(0);
                     ByteCode.Append(data, sibling.NodesCount);
                     foreach (MetaTextLine parameter in sibling.Nodes)
                     {
                         data.AddRange(System.Text.Encoding.GetEncoding(1251).GetBytes(parameter.Key));
-                        data.Add((byte)0);
+                        data.Add(0);
                         ByteCode.AppendVariant(data, parameter.KeyValue);
                     }
                 }
@@ -229,7 +229,7 @@ namespace Zalnovel.Tools.HCL
                 }
             }
 
-            data.Add((byte)0);
+            data.Add(0);
             File.WriteAllBytes(target, data.ToArray());
             Console.WriteLine("[HCL] Сегмент сформирован");
         }
@@ -736,10 +736,10 @@ namespace Zalnovel.Tools.HCL
                                 FActivatorRule["?activator.SourceId"] = s.QueryNode("SourceId").KeyValue;
                                 RemoveActivatorSourceIdInCodeTreeExceptSet(v);
                             }
-                            MetaTextLine s_v = c.QueryNode("Set");
-                            if (s_v != null)
+                            MetaTextLine set = c.QueryNode("Set");
+                            if (set != null)
                             {
-                                foreach (MetaTextLine nd in s_v.Nodes)
+                                foreach (MetaTextLine nd in set.Nodes)
                                 {
                                     if (nd.KeyValue== "?activator.SourceId")
                                     {
@@ -762,7 +762,7 @@ namespace Zalnovel.Tools.HCL
                                 MetaTextLine vset = vif.QueryNode("Set");
                                 if (vset != null)
                                 {
-                                    bool bf1 = false;
+                                    bool setsSourceId = false;
                                     foreach (MetaTextLine nd in vset.Nodes)
                                     {
                                         if (nd.KeyValue == "?activator.SourceId")
@@ -770,12 +770,12 @@ namespace Zalnovel.Tools.HCL
                                             if (H.IsRegister(nd.Key)) FActivatorRule["?activator.SourceId"] = nd.Key;
                                             else FActivatorRule["?activator.SourceId"] = H.MakeGlobalVariableName(nd.Key);
                                             RemoveActivatorSourceIdInCodeTreeExceptSet(vif);
-                                            bf1 = true;
+                                            setsSourceId = true;
                                         }
                                     }
                                     // A branch whose Set already defines SourceId needs no
                                     // generated Store.
-                                    if (bf1) continue;
+                                    if (setsSourceId) continue;
                                 }
 
                                 MetaTextLine s = vif.QueryNode("Store") ?? vif.AddChildren("Store", "");
@@ -962,14 +962,14 @@ namespace Zalnovel.Tools.HCL
 
                     if (string.IsNullOrEmpty(value)) {
                         if (h.QueryNode("Send").QueryNode("Receive") == null) {
-                            bool bf1 = true;
+                            bool noCommaValues = true;
                             foreach (MetaTextLine snode in h.QueryNode("Send").Nodes) {
                                 if (snode.KeyValue.Contains(",")) {
-                                    bf1 = false;
+                                    noCommaValues = false;
                                     break;
                                 }
                             }
-                            if (bf1) {
+                            if (noCommaValues) {
                                 r |= 64;
                                 r |= 8;
                             }
