@@ -526,11 +526,11 @@ namespace Zalnovel.Tools.HCL
             {
                 var k = param.Substring(0, v);
                 var code = GenerateGetArgument(message, k);
-                var v2 = param.Substring(v + 1);
-                if (v2 == "SourceId") v2 = "-2";
-                if (v2 == "Generation") v2 = "-4";
-                if (v2 == "Kind") v2 = "-5";
-                code += $"  lds\t{HNext.MessageParamToAsm(v2)}\n";
+                var field = param.Substring(v + 1);
+                if (field == "SourceId") field = "-2";
+                if (field == "Generation") field = "-4";
+                if (field == "Kind") field = "-5";
+                code += $"  lds\t{HNext.MessageParamToAsm(field)}\n";
                 code += "  get\n";
                 code += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(cacheKey, FCounter);
@@ -595,7 +595,7 @@ namespace Zalnovel.Tools.HCL
             int maxSection = 0;
             if (conds != null)
             {
-                var needeCheck = IsGenerationCheckNeeded(conds);
+                var needsGenerationCheck = IsGenerationCheckNeeded(conds);
                 // A marker that will not match a real source ID, so the first section with a
                 // source filter always emits its check.
                 var previousSourceId = "hclhcl";
@@ -697,7 +697,7 @@ namespace Zalnovel.Tools.HCL
                             // Generation is checked only when the "*" sections use more than one
                             // generation value; "0" means any generation. A failed check jumps to
                             // label j, which is the next section.
-                            if (needeCheck && arg.KeyValue != "0")
+                            if (needsGenerationCheck && arg.KeyValue != "0")
                             {
                                 body += GenerateGetArgument("$00", "Generation");
                                 body += Convert(arg.KeyValue);
@@ -856,11 +856,11 @@ namespace Zalnovel.Tools.HCL
         {
             // Collects the conditions that come before the failing one in its section; a later
             // section is a valid target only if it does not contradict them.
-            var fwd = new Dictionary<string, string>();
+            var known = new Dictionary<string, string>();
             for (int i = 0; i < cond.Parent.Nodes.Count && cond.Parent.Nodes[i] != cond; i++)
             {
                 var x = UnpackCondition(cond.Parent.Nodes[i]);
-                fwd.Add(x.Item1, x.Item2);
+                known.Add(x.Item1, x.Item2);
             }
 
             if (counter < verify.Nodes.Count)
@@ -876,7 +876,7 @@ namespace Zalnovel.Tools.HCL
                     {
                         if (!H.IsKeyword(value.Key))
                         {
-                            invalidated = IsInvalidated2(value, fwd);
+                            invalidated = IsConditionInvalidated(value, known);
                             if (invalidated) break;
                         }
                     }
@@ -906,7 +906,7 @@ namespace Zalnovel.Tools.HCL
             return new Tuple<string, string>(l.Key, l.KeyValue);
         }
 
-        private static bool IsInvalidated2(MetaTextLine l,
+        private static bool IsConditionInvalidated(MetaTextLine l,
             Dictionary<string, string> known)
         {
             var x = UnpackCondition(l);
@@ -927,10 +927,10 @@ namespace Zalnovel.Tools.HCL
         private static int FindNextSectionLabel(int counter, MetaTextLine verify,
             MetaTextLine arg)
         {
-            var fwd = new Dictionary<string, string>();
+            var known = new Dictionary<string, string>();
             for (int i = 0; i < arg.Parent.Nodes.Count && arg.Parent.Nodes[i] != arg; i++)
             {
-                fwd.Add(arg.Parent.Nodes[i].Key, arg.Parent.Nodes[i].KeyValue);
+                known.Add(arg.Parent.Nodes[i].Key, arg.Parent.Nodes[i].KeyValue);
             }
 
             if (counter < verify.Nodes.Count)
@@ -948,14 +948,14 @@ namespace Zalnovel.Tools.HCL
                     if (currentValue != null && MetaTextLine.IsEqual(currentValue, arg))
                         continue;
                     var invalidated = false;
-                    foreach (var comp in fwd)
+                    foreach (var comp in known)
                     {
                         // Stops comparing at the first earlier condition that the later section
                         // does not repeat, treating it as not contradicted.
-                        var fwdCheck = section.QueryNode(comp.Key);
-                        if (fwdCheck != null)
+                        var lateCheck = section.QueryNode(comp.Key);
+                        if (lateCheck != null)
                         {
-                            if (IsInvalidated(fwdCheck.KeyValue, comp.Value))
+                            if (IsInvalidated(lateCheck.KeyValue, comp.Value))
                             {
                                 invalidated = true;
                                 break;
@@ -1527,9 +1527,9 @@ namespace Zalnovel.Tools.HCL
                             while (index >= 0)
                             {
                                 var arg = l.Arguments[index];
-                                var hasOccurs = arg.IndexOf("=", StringComparison.Ordinal);
-                                var x = arg.Substring(0, hasOccurs).Trim();
-                                var y = arg.Substring(hasOccurs + 1).Trim();
+                                var equalsIndex = arg.IndexOf("=", StringComparison.Ordinal);
+                                var x = arg.Substring(0, equalsIndex).Trim();
+                                var y = arg.Substring(equalsIndex + 1).Trim();
                                 code += ConvertMakeByteVectorMapItem(x, y);
                                 --index;
                             }
@@ -1684,17 +1684,17 @@ namespace Zalnovel.Tools.HCL
             if (idx.Contains("-"))
             {
                 int i = idx.IndexOf("-", StringComparison.InvariantCulture);
-                var a2 = idx.Substring(0, i);
+                var left = idx.Substring(0, i);
                 generated += $"  peek\t${FCounter:D2}\n";
                 generated += Convert(idx.Substring(i + 1));
                 generated += $"  push\t${FCounter:D2}\n";
-                if (a2 == "Length")
+                if (left == "Length")
                 {
                     generated += "  length\n";
                 }
                 else
                 {
-                    generated += Convert(a2);
+                    generated += Convert(left);
                     generated += "  get\n";
                 }
 
@@ -1705,17 +1705,17 @@ namespace Zalnovel.Tools.HCL
             if (idx.Contains("+"))
             {
                 int i = idx.IndexOf("+", StringComparison.InvariantCulture);
-                var a2 = idx.Substring(0, i);
+                var left = idx.Substring(0, i);
                 generated += $"  peek\t${FCounter:D2}\n";
                 generated += Convert(idx.Substring(i + 1));
                 generated += $"  push\t${FCounter:D2}\n";
-                if (a2 == "Length")
+                if (left == "Length")
                 {
                     generated += "  length\n";
                 }
                 else
                 {
-                    generated += Convert(a2);
+                    generated += Convert(left);
                     generated += "  get\n";
                 }
 
@@ -1805,10 +1805,10 @@ namespace Zalnovel.Tools.HCL
             }
             else
             {
-                bool region2 = false;
+                bool hasLowerBound = false;
                 if (l != "(.." && l != "[..")
                 {
-                    region2 = true;
+                    hasLowerBound = true;
                     // Keeps a copy of the value in a new local for the second comparison; the
                     // caller's register string stores its number for reuse.
                     if (string.IsNullOrEmpty(register))
@@ -1840,7 +1840,7 @@ namespace Zalnovel.Tools.HCL
                 }
                 
 
-                // region1
+                // upper bound
                 code += Convert(u.Substring(0, u.Length - 1));
                 if (u.EndsWith("]"))
                 {
@@ -1852,7 +1852,7 @@ namespace Zalnovel.Tools.HCL
                 }
 
                 // Both comparisons are booleans, and multiplying them acts as a logical and.
-                if (region2)
+                if (hasLowerBound)
                     code += "  mul\t2\n";
             }
 
