@@ -697,21 +697,21 @@ namespace Zalnovel.Tools.HCL
             return p;
         }
 
-        private static void OptimizeForms(MetaTextLine i)
+        private static void OptimizeForms(MetaTextLine l)
         {
             foreach (var f in FForms)
             {
-                i.Value = i.Value.Replace(f.Key, f.Value);
+                l.Value = l.Value.Replace(f.Key, f.Value);
             }
             // Runs after the FForms replacements, so a space inserted by them is also removed.
-            i.Value = i.Value.Replace("<K: ", "<K:");
-            i.Value = i.Value.Replace("<O: ", "<O:");
-            i.Value = i.Value.Replace("<G: ", "<G:");
-            i.Value = i.Value.Replace("<D: ", "<D:");
-            i.Value = i.Value.Replace("<E: ", "<E:");
-            i.Value = i.Value.Replace("<h: ", "<h:");
-            i.Value = i.Value.Replace("<g: ", "<g:");
-            i.InvokeOnNodes(OptimizeForms);
+            l.Value = l.Value.Replace("<K: ", "<K:");
+            l.Value = l.Value.Replace("<O: ", "<O:");
+            l.Value = l.Value.Replace("<G: ", "<G:");
+            l.Value = l.Value.Replace("<D: ", "<D:");
+            l.Value = l.Value.Replace("<E: ", "<E:");
+            l.Value = l.Value.Replace("<h: ", "<h:");
+            l.Value = l.Value.Replace("<g: ", "<g:");
+            l.InvokeOnNodes(OptimizeForms);
         }
 
         /// <summary>

@@ -636,30 +636,30 @@ namespace Zalnovel.Tools.HCL
 		/// </summary>
 		private static void ProcessSwitches(MetaTextLine l)
 		{
-			MetaTextLine i=l.QueryNode("Switch");
-			if (i!=null)
+			MetaTextLine switchNode=l.QueryNode("Switch");
+			if (switchNode!=null)
 			{
 				string name="?"+MakeLocalVariableName(FCounter.ToString());
 				// FCounter is advanced even when the Switch value is already a variable and the
 				// generated name is not used.
 				FCounter++;
 
-				if (MetaText.IsVariable(i.KeyValue))
+				if (MetaText.IsVariable(switchNode.KeyValue))
 				{
-					name=i.KeyValue;
+					name=switchNode.KeyValue;
 					Console.WriteLine("Using "+name);
 				}
 				else
 				{
 					// создается скрытый Set
 					MetaTextLine set=l.QueryOrCreateNode("Set");
-					set.AddChildren(name, i.KeyValue);
+					set.AddChildren(name, switchNode.KeyValue);
 				}
 
 				MetaTextLine verify=l.QueryOrCreateNode("Verify");
 
 				int counter=0;
-				foreach(MetaTextLine c in i.Nodes)
+				foreach(MetaTextLine c in switchNode.Nodes)
 				{
 					if (c.Key!="Default")
 					{
@@ -684,7 +684,7 @@ namespace Zalnovel.Tools.HCL
 				l.RemoveNode("Raise");
 				l.RemoveNode("Answer");
 				l.RemoveNode("Invoke");
-				l.RemoveNode(i);
+				l.RemoveNode(switchNode);
 			}
 
 			foreach(MetaTextLine h in l.Nodes) ProcessSwitches(h);
@@ -695,28 +695,28 @@ namespace Zalnovel.Tools.HCL
 		/// </summary>
 		private static void CloneActionBlock(MetaTextLine section, MetaTextLine l)
 		{
-			MetaTextLine send=l.QueryNode("Send");
-			if (send!=null)
+			MetaTextLine action=l.QueryNode("Send");
+			if (action!=null)
 			{
-				section.AddChildren(send.Clone());
+				section.AddChildren(action.Clone());
 			}
 
-			send=l.QueryNode("Raise");
-			if (send!=null)
+			action=l.QueryNode("Raise");
+			if (action!=null)
 			{
-				section.AddChildren(send.Clone());
+				section.AddChildren(action.Clone());
 			}
 
-			send=l.QueryNode("Answer");
-			if (send!=null)
+			action=l.QueryNode("Answer");
+			if (action!=null)
 			{
-				section.AddChildren(send.Clone());
+				section.AddChildren(action.Clone());
 			}
 
-			send=l.QueryNode("Invoke");
-			if (send!=null)
+			action=l.QueryNode("Invoke");
+			if (action!=null)
 			{
-				section.AddChildren(send.Clone());
+				section.AddChildren(action.Clone());
 			}
 
 
