@@ -53,14 +53,6 @@ namespace Zalnovel.Tools.HCL
 		}
 
 		/// <summary>
-		/// Every handler: the children of each machine node except "&lt;root&gt;".
-		/// </summary>
-		static IEnumerable<MetaTextLine> Handlers(MetaTextLine handlers)
-		{
-			return handlers.Nodes.Where(m => m.Key!="<root>").SelectMany(m => m.Nodes).ToList();
-		}
-
-		/// <summary>
 		/// The names in a value: runs of letters, digits and "_?$%." outside quotes, each cut at
 		/// its first dot, so "?x.Data" gives "?x".
 		/// </summary>
@@ -245,7 +237,7 @@ namespace Zalnovel.Tools.HCL
 		/// </summary>
 		static void OptimizeEventUsage(MetaTextLine handlers)
 		{
-			foreach(MetaTextLine h in Handlers(handlers))
+			RunOnAllHandlers(handlers, h =>
 			{
 				if (!h.CheckOnTree(n => n.Key=="Receive"))
 				{
@@ -256,7 +248,7 @@ namespace Zalnovel.Tools.HCL
 					}
 				}
 				ReadStored(h, h, "?event.", h.Nodes);
-			}
+			});
 		}
 
 		/// <summary>
@@ -266,9 +258,9 @@ namespace Zalnovel.Tools.HCL
 		/// </summary>
 		static void RemoveEventVariable(MetaTextLine handlers)
 		{
-			foreach(MetaTextLine h in Handlers(handlers))
+			RunOnAllHandlers(handlers, h =>
 			{
-				if (h.CheckOnTree(n => n.Key=="Receive")) continue;
+				if (h.CheckOnTree(n => n.Key=="Receive")) return;
 				foreach(MetaTextLine set in Scopes(h).Where(n => n.Key=="Set").ToList())
 				{
 					foreach(MetaTextLine e in set.Nodes.ToList())
@@ -278,7 +270,7 @@ namespace Zalnovel.Tools.HCL
 						Rewrite(h, new Dictionary<string, string> { { e.Key, "?event" } });
 					}
 				}
-			}
+			});
 		}
 
 		/// <summary>
@@ -296,7 +288,7 @@ namespace Zalnovel.Tools.HCL
 		/// </summary>
 		static void RemoveUnusedLocalVariables(MetaTextLine handlers)
 		{
-			foreach(MetaTextLine h in Handlers(handlers))
+			RunOnAllHandlers(handlers, h =>
 			{
 				HashSet<string> read=new HashSet<string>();
 				Reads(h, "", read);
@@ -305,7 +297,7 @@ namespace Zalnovel.Tools.HCL
 					if (n.Key=="Set") n.Nodes.RemoveAll(e => H.IsLocalVariable(e.Key) && !read.Contains(e.Key) && !e.KeyValue.Contains("<") && e.NodesCount==0);
 					if (n.Key=="Store") n.Nodes.RemoveAll(e => H.IsLocalVariable(e.KeyValue) && !read.Contains(e.KeyValue));
 				}
-			}
+			});
 			MinimizeSetSections(handlers);
 		}
 
