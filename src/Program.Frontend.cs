@@ -30,7 +30,7 @@ namespace Zalnovel.Tools.HCL
 		/// section's actions (the Set sections are joined later by TryMinimizeSetSections).
 		/// </summary>
 		static RuleEngine FTransformator=new RuleEngine()
-			.Add("Remove empty sections", h => AnyBlock(h, n => n.Nodes.Any(IsEmptySection)), h => ForTree(h, n => n.Nodes.RemoveAll(IsEmptySection), true))
+			.Add("Remove empty sections", h => Scopes(h).Any(n => n.Nodes.Any(IsEmptySection)), h => ForTree(h, n => n.Nodes.RemoveAll(IsEmptySection), true))
 			.Add("Flatten unconditional Verify", IsUnconditionalVerify, h =>
 			{
 				MetaTextLine verify=h.QueryNode("Verify");
@@ -356,20 +356,12 @@ namespace Zalnovel.Tools.HCL
 		}
 
 		/// <summary>
-		/// Calls f on n and every node below it; with blocksOnly, not below data sections.
+		/// Calls f on n and every node below it (Tree); with blocksOnly, not below data sections
+		/// (Scopes).
 		/// </summary>
 		static void ForTree(MetaTextLine n, Action<MetaTextLine> f, bool blocksOnly=false)
 		{
-			f(n);
-			if (!blocksOnly || !FDataSections.Contains(n.Key))
-				foreach(MetaTextLine c in n.Nodes.ToList()) ForTree(c, f, blocksOnly);
-		}
-
-		static bool AnyBlock(MetaTextLine h, Func<MetaTextLine,bool> predicate)
-		{
-			bool found=false;
-			ForTree(h, n => found|=predicate(n), true);
-			return found;
+			foreach(MetaTextLine x in blocksOnly ? Scopes(n) : Tree(n)) f(x);
 		}
 
 		/// <summary>

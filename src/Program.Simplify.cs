@@ -42,12 +42,13 @@ namespace Zalnovel.Tools.HCL
 		}
 
 		/// <summary>
-		/// Like Tree, but does not enter Send and Raise, whose children are messages, not actions.
+		/// Like Tree, but does not enter the data sections (FDataSections), whose children are
+		/// entries and messages, not actions.
 		/// </summary>
 		static IEnumerable<MetaTextLine> Scopes(MetaTextLine n)
 		{
 			yield return n;
-			if (n.Key=="Send" || n.Key=="Raise") yield break;
+			if (FDataSections.Contains(n.Key)) yield break;
 			foreach(MetaTextLine c in n.Nodes.ToList())
 				foreach(MetaTextLine x in Scopes(c)) yield return x;
 		}
